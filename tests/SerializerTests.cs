@@ -55,6 +55,15 @@ public unsafe class SerializerTests
         return (writer, startBits);
     }
 
+    // The client's part: reads one entity from the packet into a fresh snapshot, its mask taken from changeMask.
+    static ulong Deserialize(GhostComponentSerializer.State state, DataStreamWriter writer, IntPtr baseline, IntPtr changeMask)
+    {
+        var received = Snapshots(5);
+        var reader = new DataStreamReader(writer);
+        state.Deserialize.Ptr(received + Offset, baseline + Offset, ref reader, ref s_Model, changeMask, 0);
+        return Value(received, 0);
+    }
+
     [Fact]
     public void RegisterHandsTheFilledStateToTheWorld()
     {
@@ -169,11 +178,9 @@ public unsafe class SerializerTests
         var state = Server;
         var baseline = Snapshots(1000);
         var (writer, _) = PostSerialize(state, Snapshots(1001), 1, new[] { baseline, 0, 0 });
-        var received = Snapshots(0);
-        *(uint*)received = 1;
-        var reader = new DataStreamReader(writer);
-        state.Deserialize.Ptr(received + Offset, baseline + Offset, ref reader, ref s_Model, received, 0);
-        Assert.Equal(1001UL, Value(received, 0));
+        var changeMask = Snapshots(0);
+        *(uint*)changeMask = 1;
+        Assert.Equal(1001UL, Deserialize(state, writer, baseline, changeMask));
     }
 
     [Fact]
@@ -182,12 +189,9 @@ public unsafe class SerializerTests
         var state = Server;
         var baseline = Snapshots(2000);
         var snapshots = Snapshots(2000);
-        var (writer, startBits) = PostSerialize(state, snapshots, 1, new[] { baseline, 0, 0 });
+        var (writer, _) = PostSerialize(state, snapshots, 1, new[] { baseline, 0, 0 });
         Assert.Equal((0, 0U), (writer.LengthInBits, Mask(snapshots, 0)));
-        var received = Snapshots(5);
-        var reader = new DataStreamReader(writer);
-        state.Deserialize.Ptr(received + Offset, baseline + Offset, ref reader, ref s_Model, snapshots, 0);
-        Assert.Equal(2000UL, Value(received, 0));
+        Assert.Equal(2000UL, Deserialize(state, writer, baseline, snapshots));
     }
 
     [Fact]
@@ -211,10 +215,7 @@ public unsafe class SerializerTests
 
         var zero = Snapshots(0);
         var (writer, _) = PostSerialize(state, snapshots, 1, new IntPtr[3]);
-        var received = Snapshots(0);
-        var reader = new DataStreamReader(writer);
-        state.Deserialize.Ptr(received + Offset, zero + Offset, ref reader, ref s_Model, snapshots, 0);
-        Assert.Equal(id, Value(received, 0));
+        Assert.Equal(id, Deserialize(state, writer, zero, snapshots));
     }
 
     [Fact]
