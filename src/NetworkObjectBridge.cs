@@ -203,12 +203,11 @@ namespace Unity_Netcode_Runtime_Generated_Unity_Netcode
             // The ulong is cast to long in an unchecked context, which keeps all 64 bits:
             // 18446744073709551615 goes in as -1 and the cast back returns the same ulong, so
             // nothing is lost by passing through the signed predictor.
-            var predictedValue_m_Value = (ulong) predictor.PredictLong(
-            (long)((ulong)snapshot.m_Value), (long)((ulong)baseline1.m_Value),
-            (long)((ulong)baseline2.m_Value));
             // This overwrites the caller's snapshot; in SerializeWithPredictedBaseline that
             // snapshot is a local copy, so the stored baseline is left untouched.
-            snapshot.m_Value = predictedValue_m_Value;
+            snapshot.m_Value = (ulong) predictor.PredictLong(
+            (long)snapshot.m_Value, (long)baseline1.m_Value,
+            (long)baseline2.m_Value);
         }
         /// <summary>
         /// Stores one change-mask bit at startOffset: 1 when the value differs from the baseline
