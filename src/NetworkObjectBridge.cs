@@ -217,15 +217,10 @@ namespace Unity_Netcode_Runtime_Generated_Unity_Netcode
         private static unsafe void CalculateChangeMaskGenerated(ref Snapshot snapshot, ref Snapshot baseline, [NoAlias]IntPtr changeMaskData,
             int startOffset)
         {
-            {
-                uint changed = 0;
-
-                // Example: snapshot 1001 against baseline 1000 gives 1, while 1000 against 1000
-                // gives 0.
-                changed = (snapshot.m_Value != baseline.m_Value) ? 1U : 0U;
-                // The last argument is the bit count, which matches ChangeMaskBits.
-                GhostComponentSerializer.CopyToChangeMask(changeMaskData, changed, startOffset, 1);
-            }
+            // Example: snapshot 1001 against baseline 1000 gives 1, while 1000 against 1000
+            // gives 0.
+            uint changed = (snapshot.m_Value != baseline.m_Value) ? 1U : 0U;
+            GhostComponentSerializer.CopyToChangeMask(changeMaskData, changed, startOffset, ChangeMaskBits);
         }
         /// <summary>
         /// Writes the value only when its change-mask bit, set earlier by CalculateChangeMask, is
@@ -237,7 +232,7 @@ namespace Unity_Netcode_Runtime_Generated_Unity_Netcode
         {
             // Reads back the single bit at startOffset; only bit 0 of the result is tested.
             var fieldMask =
-            GhostComponentSerializer.CopyFromChangeMask(changeMaskData, startOffset, 1);
+            GhostComponentSerializer.CopyFromChangeMask(changeMaskData, startOffset, ChangeMaskBits);
             if ((fieldMask & (1 << 0)) != 0)
             {
                 // The delta is taken against baseline.m_Value and packed with compressionModel, so
@@ -254,19 +249,16 @@ namespace Unity_Netcode_Runtime_Generated_Unity_Netcode
         private static unsafe void SerializeCombinedGenerated(ref Snapshot snapshot, ref Snapshot baseline, [NoAlias]IntPtr changeMaskData, int startOffset,
             ref DataStreamWriter writer, [ReadOnly] in StreamCompressionModel compressionModel)
         {
-            uint changed = 0;
-
-                changed = (snapshot.m_Value != baseline.m_Value) ? 1U : 0U;
-            // Here fieldMask is the fresh comparison result, not a value read back from the mask
-            // as in SerializeGenerated.
-            var fieldMask = changed;
-            if ((fieldMask & (1 << 0)) != 0)
+            uint changed = (snapshot.m_Value != baseline.m_Value) ? 1U : 0U;
+            // Here the bit tested is the fresh comparison result, not a value read back from the
+            // mask as in SerializeGenerated.
+            if ((changed & (1 << 0)) != 0)
             {
                 writer.WritePackedULongDelta(snapshot.m_Value, baseline.m_Value, compressionModel);
             }
             // The bit is stored after the write; a 0 stored with nothing written is exactly the
             // case the reader's else branch handles.
-            GhostComponentSerializer.CopyToChangeMask(changeMaskData, changed, startOffset, 1);
+            GhostComponentSerializer.CopyToChangeMask(changeMaskData, changed, startOffset, ChangeMaskBits);
         }
         /// <summary>
         /// Mirror of SerializeGenerated: the same bit decides whether a packed delta is read, so
@@ -277,7 +269,7 @@ namespace Unity_Netcode_Runtime_Generated_Unity_Netcode
             IntPtr changeMaskData, int startOffset, ref Snapshot snapshot, ref Snapshot baseline)
         {
             var fieldMask =
-            GhostComponentSerializer.CopyFromChangeMask(changeMaskData, startOffset, 1);
+            GhostComponentSerializer.CopyFromChangeMask(changeMaskData, startOffset, ChangeMaskBits);
             // Reading when nothing was written, or skipping a value that was written, would shift
             // every later read in the stream.
             if ((fieldMask & (1 << 0)) != 0)
@@ -446,8 +438,8 @@ namespace Unity_Netcode_Runtime_Generated_Unity_Netcode
         }
 
         /// <summary>
-        /// Single source for the mask width, used by ChangeMaskSizeInBits and by the registered
-        /// State.
+        /// Single source for the mask width, used by ChangeMaskSizeInBits, by the registered State
+        /// and by the change-mask reads and writes.
         /// </summary>
         private const int ChangeMaskBits = 1;
         /// <summary>
