@@ -301,19 +301,19 @@ namespace Unity_Netcode_Runtime_Generated_Unity_Netcode
         /// <summary>
         /// Copy ghost fields from <see cref="snapshotBefore"/> and <see cref="snapshotAfter"/> to <see cref="component"/> by interpolating with the InterpolationFactor. Used on client.
         /// </summary>
-        /// <param name="serializerState"></param>
+        /// <param name="deserializerState"></param>
         /// <param name="component">Target to copy to, a void* ptr to NetworkObjectBridge_NetworkObjectId_Gen data (use UnsafeUtility.AsRef)</param>
         /// <param name="snapshotInterpolationFactor">Interpolation Factor over snapshots [0..1]</param>
         /// <param name="snapshotInterpolationFactorRaw">Interpolation Factor over snapshots [0..1]</param>
         /// <param name="snapshotBefore">Ghost data from the snapshot before, a void* ptr to Snapshot data (use UnsafeUtility.AsRef)</param>
-        /// <param name="snapshotAfter">Ghost data form te snapshot after, a void* ptr to Snapshot data (use UnsafeUtility.AsRef)</param>
+        /// <param name="snapshotAfter">Ghost data from the snapshot after, a void* ptr to Snapshot data (use UnsafeUtility.AsRef)</param>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public unsafe void CopyFromSnapshot(in GhostDeserializerState serializerState, [NoAlias]IntPtr component,
+        public unsafe void CopyFromSnapshot(in GhostDeserializerState deserializerState, [NoAlias]IntPtr component,
             float snapshotInterpolationFactor, float snapshotInterpolationFactorRaw, [NoAlias, ReadOnly]IntPtr snapshotBefore, [NoAlias, ReadOnly]IntPtr snapshotAfter)
         {
             // snapshotAfter is cast and passed along like snapshotBefore, but only snapshotBefore
             // feeds the result.
-            CopyFromSnapshotGenerated(serializerState, ref GhostComponentSerializer.TypeCast<NetworkObjectBridge.NetworkObjectBridge_NetworkObjectId_Gen>(component, 0), snapshotInterpolationFactor, snapshotInterpolationFactorRaw, ref GhostComponentSerializer.TypeCast<Snapshot>(snapshotBefore, 0), ref GhostComponentSerializer.TypeCast<Snapshot>(snapshotAfter, 0));
+            CopyFromSnapshotGenerated(deserializerState, ref GhostComponentSerializer.TypeCast<NetworkObjectBridge.NetworkObjectBridge_NetworkObjectId_Gen>(component, 0), snapshotInterpolationFactor, snapshotInterpolationFactorRaw, ref GhostComponentSerializer.TypeCast<Snapshot>(snapshotBefore, 0), ref GhostComponentSerializer.TypeCast<Snapshot>(snapshotAfter, 0));
         }
         /// <summary>
         /// Calculate a bitmask of the changed fields, with true meaning are different
@@ -411,7 +411,7 @@ namespace Unity_Netcode_Runtime_Generated_Unity_Netcode
         /// <summary>
         /// Deserialize the snapshot delta, based on a changemask in one go
         /// </summary>
-        /// <param name="reader"><see cref="DataStreamWriter"/></param>
+        /// <param name="reader"><see cref="DataStreamReader"/></param>
         /// <param name="compressionModel">The compression model, <see cref="StreamCompressionModel"/></param>
         /// <param name="changeMask">A void* ptr which points to the change maskdata</param>
         /// <param name="startOffset">The start offset in the change mask</param>

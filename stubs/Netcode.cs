@@ -11,7 +11,7 @@ namespace Unity.Netcode
         bool HasGhostFields { get; }
         int SizeInSnapshot { get; }
         void CopyToSnapshot(in GhostSerializerState serializerState, IntPtr snapshot, IntPtr component);
-        void CopyFromSnapshot(in GhostDeserializerState serializerState, IntPtr component,
+        void CopyFromSnapshot(in GhostDeserializerState deserializerState, IntPtr component,
             float snapshotInterpolationFactor, float snapshotInterpolationFactorRaw, IntPtr snapshotBefore, IntPtr snapshotAfter);
         void CalculateChangeMask(IntPtr snapshot, IntPtr baseline, IntPtr changeMaskData, int startOffset);
         void PredictDelta(IntPtr snapshotData, IntPtr baseline1Data, IntPtr baseline2Data, ref GhostDeltaPredictor predictor);
